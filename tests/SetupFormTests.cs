@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -118,6 +119,45 @@ namespace QATesterSetup.Tests {
             List<string> titles = Run(f => Install(f, Path.Combine(file, "sub"), false), 1, out form);
             Assert.Equal(new[] { "Setup Error" }, titles);
             Assert.True(Get<Button>(form, "btnInstall").Enabled);
+        }
+
+        [Fact]
+        public void InstallWithoutLaunchExtractsPayloadAndShowsSuccess() {
+            string target = Path.Combine(dir, "app");
+            SetupForm form;
+            List<string> titles = Run(f => Install(f, target, false), -1, out form);
+            Assert.Equal(new[] { "Installation Complete" }, titles);
+            Assert.True(File.Exists(Path.Combine(target, "QA Tester Global.exe")));
+            Assert.Equal(100, Get<ProgressBar>(form, "progressBar").Value);
+            Assert.Equal("Installation complete!", Get<Label>(form, "lblStatus").Text);
+        }
+
+        [DllImport("libc")] private static extern int dup(int fd);
+        [DllImport("libc")] private static extern int dup2(int fd, int target);
+        [DllImport("libc")] private static extern int open(string path, int flags, int mode);
+        [DllImport("libc")] private static extern int close(int fd);
+
+        [Fact]
+        public void InstallWithLaunchStartsTheInstalledProgram() {
+            string target = Path.Combine(dir, "app"), output = Path.Combine(dir, "stdout.txt");
+            // The installed stand-in prints to the standard output that it inherits: point it at a
+            // file (O_WRONLY | O_CREAT | O_TRUNC, mode 0644) while the setup runs.
+            int saved = dup(1), fd = open(output, 577, 420);
+            dup2(fd, 1);
+            List<string> titles;
+            try {
+                SetupForm form;
+                titles = Run(f => Install(f, target, true), -1, out form);
+            } finally {
+                dup2(saved, 1);
+                close(fd);
+                close(saved);
+            }
+            Assert.Empty(titles);
+            Assert.True(File.Exists(Path.Combine(target, "QA Tester Global.exe")));
+            string line = "QA Tester Global stand-in started in " + target;
+            for (int i = 0; i < 100 && !File.ReadAllText(output).Contains(line); i++) Thread.Sleep(100);
+            Assert.Contains(line, File.ReadAllText(output));
         }
     }
 }
