@@ -38,7 +38,8 @@ namespace QATesterSetup.Tests {
         // Starts the program through SetupForm.Main on an STA thread and hands its window to
         // `drive`. Every modal window that opens (a message box, the folder dialog) has its title
         // recorded and is accepted. With closeAfter at 0 or more, the window is closed once that
-        // many modal windows have been seen and none is open; otherwise it must close itself.
+        // many modal windows have been seen and none has been open for half a second; otherwise
+        // it must close itself.
         private static List<string> Run(Action<SetupForm> drive, int closeAfter, out SetupForm form) {
             List<string> titles = new List<string>();
             SetupForm setup = null;
