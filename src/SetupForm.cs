@@ -306,9 +306,11 @@ namespace QATesterSetup {
 
             } catch (Exception ex) {
                 // Any failure from folder creation, a missing payload or extraction ends up here.
-                // Install is re-enabled so the user can try again.
+                // Install, Browse and the path are unlocked so the user can try again.
                 this.Invoke((Action)(() => {
                     btnInstall.Enabled = true;
+                    btnBrowse.Enabled = true;
+                    txtPath.ReadOnly = false;
                     MessageBox.Show("Installation error: " + ex.Message, "Setup Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }));
             }
