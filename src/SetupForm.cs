@@ -307,12 +307,17 @@ namespace QATesterSetup {
             } catch (Exception ex) {
                 // Any failure from folder creation, a missing payload or extraction ends up here.
                 // Install, Browse and the path are unlocked so the user can try again.
-                this.Invoke((Action)(() => {
-                    btnInstall.Enabled = true;
-                    btnBrowse.Enabled = true;
-                    txtPath.ReadOnly = false;
-                    MessageBox.Show("Installation error: " + ex.Message, "Setup Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                }));
+                try {
+                    this.Invoke((Action)(() => {
+                        btnInstall.Enabled = true;
+                        btnBrowse.Enabled = true;
+                        txtPath.ReadOnly = false;
+                        MessageBox.Show("Installation error: " + ex.Message, "Setup Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    }));
+                } catch (InvalidOperationException) {
+                    // Cancel has closed the window while the worker ran, so its Invoke failed and
+                    // there is no window left to report to. ObjectDisposedException is one of these.
+                }
             }
         }
 
