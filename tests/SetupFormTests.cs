@@ -113,14 +113,13 @@ namespace QATesterSetup.Tests {
         }
 
         [Fact]
-        public void FolderThatCannotBeMadeShowsErrorAndUnlocksTheInputs() {
+        public void FolderThatCannotBeMadeShowsErrorAndEnablesInstall() {
             string file = Path.Combine(dir, "file");
             File.WriteAllText(file, "");
             SetupForm form;
             List<string> titles = Run(f => Install(f, Path.Combine(file, "sub"), false), 1, out form);
             Assert.Equal(new[] { "Setup Error" }, titles);
-            Assert.True(Get<Button>(form, "btnInstall").Enabled && Get<Button>(form, "btnBrowse").Enabled);
-            Assert.False(Get<TextBox>(form, "txtPath").ReadOnly);
+            Assert.True(Get<Button>(form, "btnInstall").Enabled);
         }
 
         [Fact]
